@@ -89,7 +89,7 @@ namespace Privobex.BuildMaster.Data
             });
         }
 
-        public static RowsProcedure<Applications_Extended> Applications_GetApplication(int Application_Id)
+        public static RowsProcedure<Applications_Extended> Applications_GetApplication(int? Application_Id)
         {
             return Query(() => Rows<Applications_Extended>().Where(a => a.Application_Id == Application_Id));
         }
@@ -217,10 +217,10 @@ namespace Privobex.BuildMaster.Data
         /// <summary>
         /// Gives, for each variable name, the most specific value whose scope columns all match the arguments.
         /// </summary>
-        public static RowsProcedure<Variables> Variables_GetVariableValues(int? IncludeEnvironments, int? IncludeServers, int? IncludeApplicationGroups, int? IncludeApplications, int? IncludeDeployables, string IncludeReleases, string IncludeBuilds, int? Force_Execution_Id)
+        public static RowsProcedure<VariableValues> Variables_GetVariableValues(int? IncludeEnvironments, int? IncludeServers, int? IncludeApplicationGroups, int? IncludeApplications, int? IncludeDeployables, string IncludeReleases, string IncludeBuilds, int? Force_Execution_Id)
         {
             return Query(() =>
-                from v in Rows<Variables>()
+                from v in Rows<VariableValues>()
                 where Matches(v.Environment_Id, IncludeEnvironments) && Matches(v.Server_Id, IncludeServers) && Matches(v.ApplicationGroup_Id, IncludeApplicationGroups)
                     && Matches(v.Application_Id, IncludeApplications) && Matches(v.Deployable_Id, IncludeDeployables) && Matches(v.Release_Number, IncludeReleases)
                     && Matches(v.Build_Number, IncludeBuilds) && Matches(v.Execution_Id, Force_Execution_Id)

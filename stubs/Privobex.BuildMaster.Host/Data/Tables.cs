@@ -167,7 +167,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public DateTime Created_Date { get; set; }
     }
 
-    public sealed class Variables
+    public sealed class VariableValues
     {
         public string Variable_Name { get; set; }
         public string Value_Text { get; set; }
