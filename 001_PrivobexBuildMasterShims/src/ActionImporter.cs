@@ -35,9 +35,11 @@ namespace Privobex.BuildMaster.Shims
         private ActionGroupActions_Extended ActionConfig { get; }
         private DeploymentPlanActionGroups_Extended ActionGroupConfig { get; }
 
-        public static Statement ImportAction(ActionGroupActions_Extended actionConfig, DeploymentPlanActionGroups_Extended actionGroupConfig)
+        public static Statement ImportAction(ActionGroupActions_Extended actionConfig, DeploymentPlanActionGroups_Extended actionGroupConfig, ILogger logger)
         {
-            return new ActionImporter(actionConfig, actionGroupConfig).ImportActionInternal();
+            var importer = new ActionImporter(actionConfig, actionGroupConfig);
+            importer.MessageLogged += (s, e) => logger.Log(e.Level, e.Message);
+            return importer.ImportActionInternal();
         }
 
         private Statement ImportActionInternal()

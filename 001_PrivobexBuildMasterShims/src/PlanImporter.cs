@@ -62,7 +62,7 @@ namespace Privobex.BuildMaster.Shims
 
             foreach (var a in actions)
             {
-                var statement = ActionImporter.ImportAction(a, group);
+                var statement = ActionImporter.ImportAction(a, group, this);
 
                 if (a.Server_Id != null && a.Server_Id != group.Server_Id)
                     statement = new SetContextStatement("server", Util.CoalesceStr(a.Server_Name, a.Server_Variable_Name), new ScopedStatementBlock(new[] { statement }));

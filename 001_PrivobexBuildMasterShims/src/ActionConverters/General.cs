@@ -9,7 +9,6 @@ using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Extensibility.Actions;
 using Privobex.BuildMaster.Extensibility.Actions.General;
 using Privobex.BuildMaster.Extensibility.Operations;
-using Privobex.BuildMaster.Extensibility.PromotionRequirements;
 using Privobex.BuildMaster.Shims.Operations.General;
 using Privobex.Diagnostics;
 using Privobex.PrivobexLib;

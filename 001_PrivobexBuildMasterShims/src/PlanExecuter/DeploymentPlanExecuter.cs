@@ -21,7 +21,6 @@ using Logger = Privobex.Diagnostics.Logger;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Shims.Operations;
 using Privobex.Serialization;
-using Privobex.Web;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.ExecutionEngine.Variables;
@@ -92,7 +91,7 @@ namespace Privobex.BuildMaster.Shims.PlanExecuter
                 }
 
                 StoredProcs
-                    .Executions_CompleteExecution(this.Execution.Execution_Id, result >= ExecutionStatus.Error ? Domains.ExecutionStatus.Failed : Domains.ExecutionStatus.Succeeded, null)
+                    .Executions_CompleteExecution(this.Execution.Execution_Id, result >= ExecutionStatus.Error ? Data.Domains.ExecutionStatus.Failed : Data.Domains.ExecutionStatus.Succeeded, null)
                     .Execute();
             }
         }

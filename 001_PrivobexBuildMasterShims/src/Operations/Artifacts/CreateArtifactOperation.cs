@@ -11,7 +11,6 @@ using Privobex.BuildMaster.Documentation;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Extensibility.Agents;
 using Privobex.BuildMaster.Extensibility.Operations;
-using Privobex.BuildMaster.Extensibility.StandardExpressionScopes;
 using Privobex.Diagnostics;
 using Privobex.IO;
 

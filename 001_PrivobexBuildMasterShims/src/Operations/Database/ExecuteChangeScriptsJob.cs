@@ -79,7 +79,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Database
         }
         public override void Serialize(Stream stream)
         {
-            var writer = new BinaryWriter(stream, PrivobexLib.UTF8Encoding);
+            var writer = new BinaryWriter(stream, new System.Text.UTF8Encoding(false));
             writer.Write(Util.Persistence.SerializeToPersistedObjectXml(this.Provider));
             writer.Write(this.InitializeDatabase);
             writer.Write(this.ChangeScripts?.Length ?? 0);
@@ -96,7 +96,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Database
         }
         public override void Deserialize(Stream stream)
         {
-            var reader = new BinaryReader(stream, PrivobexLib.UTF8Encoding);
+            var reader = new BinaryReader(stream, new System.Text.UTF8Encoding(false));
             this.Provider = (DatabaseProviderBase)Util.Persistence.DeserializeFromPersistedObjectXml(reader.ReadString());
             this.InitializeDatabase = reader.ReadBoolean();
             int scriptCount = reader.ReadInt32();
@@ -120,7 +120,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Database
 
         public override void SerializeResponse(Stream stream, object result)
         {
-            var writer = new BinaryWriter(stream, PrivobexLib.UTF8Encoding);
+            var writer = new BinaryWriter(stream, new System.Text.UTF8Encoding(false));
             var response = (ScriptResult[])result;
             if (response != null && response.Length > 0)
             {
@@ -139,7 +139,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Database
         }
         public override object DeserializeResponse(Stream stream)
         {
-            var reader = new BinaryReader(stream, PrivobexLib.UTF8Encoding);
+            var reader = new BinaryReader(stream, new System.Text.UTF8Encoding(false));
             var response = new ScriptResult[reader.ReadInt32()];
             for (int i = 0; i < response.Length; i++)
             {
