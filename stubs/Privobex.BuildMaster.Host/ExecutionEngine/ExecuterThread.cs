@@ -225,7 +225,7 @@ namespace Privobex.ExecutionEngine.Executer
                     if (isTrue)
                         return await this.RunBlockAsync(predicate.Body, context);
 
-                    this.Log(context, MessageLevel.Debug, $"{predicate.Predicate} is false; skipping the block.");
+                    this.Log(context, MessageLevel.Debug, $"Skipping the block: {predicate.Predicate} is false.");
                     return ExecutionStatus.Normal;
 
                 case ExecutionDirectiveStatement directive when directive.Directive == ExecutionDirective.Retry:

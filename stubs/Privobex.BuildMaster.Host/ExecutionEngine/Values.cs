@@ -36,7 +36,7 @@ namespace Privobex.ExecutionEngine
 
         public string Name { get; }
         public RuntimeValueType Type { get; }
-        internal bool IsSimple => this.Name.Length > 0 && this.Name.All(Variables.ProcessedString.IsNameChar);
+        internal bool IsSimple => this.Name.Length > 0 && (char.IsLetter(this.Name[0]) || this.Name[0] == '_') && this.Name.All(Variables.ProcessedString.IsNameChar);
 
         public override string ToString() => (this.Type == RuntimeValueType.Scalar ? "$" : "@") + (this.IsSimple ? this.Name : "{" + this.Name + "}");
     }
@@ -295,10 +295,10 @@ namespace Privobex.ExecutionEngine.Variables
             }
 
             int j = i + 1;
+            if (j >= s.Length || !(char.IsLetter(s[j]) || s[j] == '_'))
+                return null;
             while (j < s.Length && IsNameChar(s[j]))
                 j++;
-            if (j == i + 1)
-                return null;
 
             name = s.Substring(i + 1, j - i - 1);
             i = j;
