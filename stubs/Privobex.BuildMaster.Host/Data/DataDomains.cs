@@ -9,7 +9,7 @@ namespace Privobex.Data
     {
         private readonly bool value;
 
-        public YNIndicator(bool value)
+        private YNIndicator(bool value)
         {
             this.value = value;
         }
@@ -28,10 +28,6 @@ namespace Privobex.Data
             return value?.Length == 1 ? (YNIndicator)value[0] : throw new InvalidCastException($"\"{value}\" is not a Y/N indicator.");
         }
         public static explicit operator bool(YNIndicator value) => value.value;
-        public static explicit operator char(YNIndicator value) => value.value ? 'Y' : 'N';
-        public static implicit operator YNIndicator(bool value) => new YNIndicator(value);
-
-        public override string ToString() => this.value ? "Y" : "N";
     }
 
     /// <summary>
@@ -54,7 +50,6 @@ namespace Privobex.BuildMaster.Data.Domains
     public sealed class ExecutionStatus
     {
         public const string Pending = "P";
-        public const string Executing = "E";
         public const string Succeeded = "S";
         public const string Failed = "F";
 
@@ -78,7 +73,6 @@ namespace Privobex.BuildMaster.Data.Domains
     {
         public const string SourceControl = "S";
         public const string Database = "D";
-        public const string IssueTracking = "I";
 
         private ProviderTypes()
         {
