@@ -23,6 +23,9 @@ namespace Privobex.BuildMaster.Examples
                 return 2;
             }
 
+            if (Environment.GetEnvironmentVariable("BM_ArtifactsBasePath") == null)
+                Environment.SetEnvironmentVariable("BM_ArtifactsBasePath", Path.Combine(Path.GetTempPath(), "bm-artifacts-" + Path.GetRandomFileName()));
+
             StoredProcs.Load(args[0]);
             int planId = int.Parse(args[1]);
             var shims = new ShimFactory();
