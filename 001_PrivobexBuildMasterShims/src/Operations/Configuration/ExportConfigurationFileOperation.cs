@@ -51,6 +51,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Configuration
                 .ConfigurationFiles_GetConfigurationFiles(context.ApplicationId, ((IGenericBuildMasterContext)context).DeployableId, null, null, null)
                 .Execute()
                 .ConfigurationFiles_Extended
+                .Where(f => string.Equals(f.ConfigurationFile_Name, this.ConfigurationFileName, System.StringComparison.OrdinalIgnoreCase) || string.Equals(f.FilePath_Text, this.ConfigurationFileName, System.StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(f => string.Equals(f.ConfigurationFile_Name, this.ConfigurationFileName, System.StringComparison.OrdinalIgnoreCase))
                 .ThenByDescending(f => string.Equals(f.FilePath_Text, this.ConfigurationFileName, System.StringComparison.OrdinalIgnoreCase))
                 .FirstOrDefault();
