@@ -114,6 +114,9 @@ namespace Privobex.BuildMaster.Uninstaller.Agent
 
         private static void DeleteDirectory(string path)
         {
+            if (!Directory.Exists(path))
+                return;
+
             try
             {
                 Directory.Delete(path, true);
