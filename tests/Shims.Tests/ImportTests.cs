@@ -88,7 +88,7 @@ namespace Privobex.BuildMaster.Shims.Tests
                 .Action(new SleepAction { SecondsToSleep = "1" }, "Server_Id", 1, "Server_Name", "Local")
                 .Import().Script;
 
-            Assert.Single(script.Split("for server"), s => s.Contains("Sleep"));
+            Assert.Single(script.Split("for server").Skip(1));
         }
 
         [Theory]
