@@ -4,3 +4,4 @@ set -e
 cd "$(dirname "$0")"
 dotnet build PrivobexBuildMaster.sln
 mono tests/Uninstaller.Tests/bin/Debug/net48/Uninstaller.Tests.exe
+dotnet test tests/Shims.Tests --no-build
