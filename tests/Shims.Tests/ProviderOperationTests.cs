@@ -204,7 +204,7 @@ namespace Privobex.BuildMaster.Shims.Tests
         public async Task Manual_CancelEndsTheWait()
         {
             var cancel = Task.CompletedTask;
-            var status = await RunAsync(Manual("ann"), executer => cancel = CompleteTaskAsync(null).ContinueWith(t => executer.Cancel()));
+            var status = await RunAsync(Manual("ann"), executer => cancel = CompleteTaskAsync(null).ContinueWith(t => executer.Cancel())).WaitAsync(TimeSpan.FromSeconds(9));
             await cancel;
 
             Assert.Equal(ExecutionStatus.Failed, status);
@@ -225,7 +225,7 @@ namespace Privobex.BuildMaster.Shims.Tests
 
             var status = await Manual("ops", true).RunAsync();
             await completion;
-            var text = await mail;
+            var text = await mail.WaitAsync(TimeSpan.FromSeconds(9));
             listener.Stop();
 
             Assert.Equal(ExecutionStatus.Succeeded, status);
@@ -262,7 +262,7 @@ namespace Privobex.BuildMaster.Shims.Tests
 
         private static async Task CompleteTaskAsync(string user = "carl")
         {
-            while (StoredProcs.Table<ExecutionManualActions>().Count == 0)
+            for (int i = 0; i < 200 && StoredProcs.Table<ExecutionManualActions>().Count == 0; i++)
                 await Task.Delay(50);
             if (user != null)
                 StoredProcs.Executions_CreateOrUpdateManualAction(1, 1, null, null, null, user).Execute();
