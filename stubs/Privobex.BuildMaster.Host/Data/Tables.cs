@@ -74,7 +74,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Deployable_Name { get; set; }
         public int? Referenced_Application_Id { get; set; }
         public string Referenced_Application_Name { get; set; }
-        public string Referenced_Release_Number { get; set; }
         public string InclusionType_Code { get; set; } = Domains.DeployableInclusionTypes.Included;
     }
 
@@ -203,7 +202,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public int ExtensionConfiguration_Id { get; set; }
         public string Extension_Name { get; set; }
         public string Profile_Name { get; set; }
-        public string Extension_Configuration { get; set; }
     }
 
     public sealed class DatabaseChangeScripts
@@ -232,7 +230,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public int Issue_Id { get; set; }
         public int Application_Id { get; set; }
         public string Release_Number { get; set; }
-        public string Issue_Title { get; set; }
         public string IssueStatus_Name { get; set; }
         public bool BuildMasterIssue_Indicator { get; set; } = true;
         public bool Closed_Indicator { get; set; }

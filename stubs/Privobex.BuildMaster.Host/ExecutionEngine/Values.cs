@@ -57,8 +57,6 @@ namespace Privobex.ExecutionEngine
             this.items = items.ToArray();
         }
 
-        public RuntimeValueType ValueType => this.items == null ? RuntimeValueType.Scalar : RuntimeValueType.Vector;
-
         public static implicit operator RuntimeValue(string value) => new RuntimeValue(value);
 
         public string AsString() => this.items == null ? this.value : string.Join(", ", this.items.Select(i => i.AsString()));
