@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -108,6 +109,27 @@ namespace Privobex.BuildMaster.Shims.Tests
             Assert.Equal(ExecutionStatus.Succeeded, status);
             Assert.Contains("said app hello", Plans.Log);
             Assert.Contains("legacy app hello", Plans.Log);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task ExecutionTempDirectory_IsDeletedWhenConfigured(bool unique)
+        {
+            var agent = Directory.CreateTempSubdirectory().FullName;
+            Environment.SetEnvironmentVariable("BM_AgentWorkingDirectory", agent);
+            Environment.SetEnvironmentVariable("BM_UseUniqueExecutionTempDirectory", unique.ToString());
+            try
+            {
+                await new Plans().Group("G", "Server_Id", 1, "Server_Name", "Local").Action(Shell("echo x")).RunAsync();
+
+                Assert.Equal(!unique, Directory.Exists(Path.Combine(agent, "_E1")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BM_AgentWorkingDirectory", null);
+                Environment.SetEnvironmentVariable("BM_UseUniqueExecutionTempDirectory", null);
+            }
         }
 
         [Fact]
