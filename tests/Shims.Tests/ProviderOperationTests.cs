@@ -178,7 +178,7 @@ namespace Privobex.BuildMaster.Shims.Tests
         public async Task Manual_RecordsTheTaskAndWaits()
         {
             var completion = CompleteTaskAsync();
-            var status = await Manual("ann").RunAsync();
+            var status = await Manual("ann").RunAsync().WaitAsync(TimeSpan.FromSeconds(9));
             await completion;
 
             Assert.Equal(ExecutionStatus.Succeeded, status);
@@ -223,7 +223,7 @@ namespace Privobex.BuildMaster.Shims.Tests
                 listener.Stop();
             var completion = CompleteTaskAsync();
 
-            var status = await Manual("ops", true).RunAsync();
+            var status = await Manual("ops", true).RunAsync().WaitAsync(TimeSpan.FromSeconds(9));
             await completion;
             var text = await mail.WaitAsync(TimeSpan.FromSeconds(9));
             listener.Stop();
