@@ -1,14 +1,10 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Extensibility.Actions;
 using Privobex.BuildMaster.Extensibility.Actions.General;
 using Privobex.BuildMaster.Extensibility.Predicates;
-using Privobex.BuildMaster.Shims.PlanExecuter;
 using Privobex.Diagnostics;
 using Privobex.Serialization;
 using Xunit;
@@ -135,16 +131,11 @@ namespace Privobex.BuildMaster.Shims.Tests
         [Fact]
         public async Task Cancel_EndsALongSleepAsFailed()
         {
-            var plan = new Plans().Group("G").Action(new SleepAction { SecondsToSleep = "30" }).Import();
-            StoredProcs.Plans_UpdateOtterScript(1, Encoding.UTF8.GetBytes(plan.Script)).Execute();
-            var executer = (DeploymentPlanExecuter)new ShimFactory().CreateExecuter(StoredProcs.Builds_GetExecution(1).Enumerate().First());
-
-            var run = executer.ExecuteAsync();
-            await Task.Delay(500);
-            executer.Cancel();
+            var run = new Plans().Group("G").Action(new SleepAction { SecondsToSleep = "30" })
+                .RunAsync(executer => Task.Delay(500).ContinueWith(t => executer.Cancel()));
 
             Assert.Same(run, await Task.WhenAny(run, Task.Delay(5000)));
-            Assert.Equal(ExecutionStatus.Failed, StoredProcs.Builds_GetExecution(1).Enumerate().First().ExecutionStatus_Code);
+            Assert.Equal(ExecutionStatus.Failed, await run);
         }
     }
 }

@@ -16,7 +16,6 @@ using Privobex.BuildMaster.Extensibility.Actions.Configuration;
 using Privobex.BuildMaster.Extensibility.Actions.Files;
 using Privobex.BuildMaster.Extensibility.Actions.General;
 using Privobex.BuildMaster.Extensibility.Actions.HTTP;
-using Privobex.BuildMaster.Shims.PlanExecuter;
 using Xunit;
 
 namespace Privobex.BuildMaster.Shims.Tests
@@ -178,7 +177,7 @@ namespace Privobex.BuildMaster.Shims.Tests
         }
 
         [Fact]
-        public async Task Sleep_WaitsItsSecondsAndStopsOnCancel()
+        public async Task Sleep_WaitsItsSeconds()
         {
             var watch = Stopwatch.StartNew();
             var status = await new Plans().Group("Wait").Action(new SleepAction { SecondsToSleep = "1" }).RunAsync();
@@ -186,17 +185,6 @@ namespace Privobex.BuildMaster.Shims.Tests
             Assert.InRange(watch.ElapsedMilliseconds, 1000, 10000);
             Assert.Contains("[Sleep for 1 seconds", Plans.Log);
             Assert.Contains("Done sleeping.", Plans.Log);
-
-            var plan = new Plans().Group("Wait").Action(new SleepAction { SecondsToSleep = "60" }).Import();
-            StoredProcs.Plans_UpdateOtterScript(1, Encoding.UTF8.GetBytes(plan.Script)).Execute();
-            var executer = (DeploymentPlanExecuter)new ShimFactory().CreateExecuter(StoredProcs.Builds_GetExecution(1).Enumerate().First());
-            watch.Restart();
-            var run = executer.ExecuteAsync();
-            await Task.Delay(300);
-            executer.Cancel();
-            await run;
-            Assert.InRange(watch.ElapsedMilliseconds, 0, 10000);
-            Assert.Equal(ExecutionStatus.Failed, StoredProcs.Builds_GetExecution(1).Enumerate().First().ExecutionStatus_Code);
         }
 
         [Theory]

@@ -21,7 +21,6 @@ using Privobex.BuildMaster.Extensibility.Providers.Database;
 using Privobex.BuildMaster.Extensibility.Providers.IssueTracking;
 using Privobex.BuildMaster.Extensibility.Providers.SourceControl;
 using Privobex.BuildMaster.Extensibility.UserDirectories;
-using Privobex.BuildMaster.Shims.PlanExecuter;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Diagnostics;
 using Privobex.Serialization;
@@ -159,7 +158,7 @@ namespace Privobex.BuildMaster.Shims.Tests
                 .Action(new AppendIssueDescriptionAction { TextToAppend = "Done", StatusFilter = "open" })
                 .Action(new CloseIssuesAction());
 
-            var status = await RunAsync(plans, executer =>
+            var status = await plans.RunAsync(executer =>
             {
                 var application = StoredProcs.Table<Applications_Extended>()[0];
                 if (path == "connection")
@@ -204,7 +203,7 @@ namespace Privobex.BuildMaster.Shims.Tests
         public async Task Manual_CancelEndsTheWait()
         {
             var cancel = Task.CompletedTask;
-            var status = await RunAsync(Manual("ann"), executer => cancel = CompleteTaskAsync(null).ContinueWith(t => executer.Cancel())).WaitAsync(TimeSpan.FromSeconds(9));
+            var status = await Manual("ann").RunAsync(executer => cancel = CompleteTaskAsync(null).ContinueWith(t => executer.Cancel())).WaitAsync(TimeSpan.FromSeconds(9));
             await cancel;
 
             Assert.Equal(ExecutionStatus.Failed, status);
@@ -251,14 +250,6 @@ namespace Privobex.BuildMaster.Shims.Tests
 
         private Plans Plan(ProviderBase provider) => new Plans().Row("Providers", Provider(1, "P", provider)).Group("Step", "Server_Id", 1, "Server_Name", "Local");
 
-        private static async Task<string> RunAsync(Plans plans, Action<DeploymentPlanExecuter> setup)
-        {
-            StoredProcs.Plans_UpdateOtterScript(1, Encoding.UTF8.GetBytes(plans.Import().Script)).Execute();
-            var executer = (DeploymentPlanExecuter)new ShimFactory().CreateExecuter(StoredProcs.Builds_GetExecution(1).Enumerate().First());
-            setup(executer);
-            await executer.ExecuteAsync();
-            return StoredProcs.Builds_GetExecution(1).Enumerate().First().ExecutionStatus_Code;
-        }
 
         private static async Task CompleteTaskAsync(string user = "carl")
         {
