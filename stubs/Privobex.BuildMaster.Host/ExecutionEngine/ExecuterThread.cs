@@ -55,6 +55,7 @@ namespace Privobex.ExecutionEngine.Executer
         CancellationToken CancellationToken { get; }
 
         IEnumerable<IRuntimeVariable> GetExecutionVariables();
+        IRuntimeVariable TryGetVariable(RuntimeVariableName variableName);
         void SetVariable(RuntimeVariableName variableName, RuntimeValue value);
     }
 
@@ -140,7 +141,7 @@ namespace Privobex.ExecutionEngine.Executer
 
         public async Task<ExecutionStatus> ExecuteAsync()
         {
-            var context = new ExecuterContext(null, this.host.DefaultExternalContext, new ScopeIdentifier(this.ExecuterThreadIdentifier), this.cancellation.Token);
+            var context = new ExecuterContext(this.host, null, this.host.DefaultExternalContext, new ScopeIdentifier(this.ExecuterThreadIdentifier), this.cancellation.Token);
             var result = await this.RunAsync(this.root, context);
             return (ExecutionStatus)Math.Max((int)result, this.forcedStatus);
         }
@@ -342,11 +343,13 @@ namespace Privobex.ExecutionEngine.Executer
 
         private sealed class ExecuterContext : IExecuterContext
         {
+            private readonly IExecutionHostEnvironment host;
             private readonly ExecuterContext parent;
             private readonly Dictionary<string, IRuntimeVariable> variables = new Dictionary<string, IRuntimeVariable>(OtterScriptSymbolComparer.Instance);
 
-            public ExecuterContext(ExecuterContext parent, object externalContext, ScopeIdentifier scopeName, CancellationToken cancellationToken)
+            public ExecuterContext(IExecutionHostEnvironment host, ExecuterContext parent, object externalContext, ScopeIdentifier scopeName, CancellationToken cancellationToken)
             {
+                this.host = host;
                 this.parent = parent;
                 this.ExternalContext = externalContext;
                 this.ScopeName = scopeName;
@@ -358,7 +361,7 @@ namespace Privobex.ExecutionEngine.Executer
             public CancellationToken CancellationToken { get; }
             public List<Task<ExecutionStatus>> Pending { get; } = new List<Task<ExecutionStatus>>();
 
-            public ExecuterContext Child(object externalContext, ScopeIdentifier scopeName) => new ExecuterContext(this, externalContext, scopeName, this.CancellationToken);
+            public ExecuterContext Child(object externalContext, ScopeIdentifier scopeName) => new ExecuterContext(this.host, this, externalContext, scopeName, this.CancellationToken);
 
             public IEnumerable<IRuntimeVariable> GetExecutionVariables()
             {
@@ -371,6 +374,11 @@ namespace Privobex.ExecutionEngine.Executer
                 }
 
                 return result;
+            }
+            public IRuntimeVariable TryGetVariable(RuntimeVariableName variableName)
+            {
+                return this.GetExecutionVariables().FirstOrDefault(v => OtterScriptSymbolComparer.Instance.Equals(v.Name.Name, variableName.Name))
+                    ?? this.host.TryGetGlobalVariable(variableName, this);
             }
             public void SetVariable(RuntimeVariableName variableName, RuntimeValue value)
             {

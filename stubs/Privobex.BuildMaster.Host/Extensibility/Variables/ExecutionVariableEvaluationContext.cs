@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility.Operations;
 using Privobex.BuildMaster.Extensibility.VariableFunctions;
 using Privobex.ExecutionEngine;
@@ -22,16 +21,9 @@ namespace Privobex.BuildMaster.Extensibility.Variables
 
         public RuntimeValue? TryGetVariableValue(RuntimeVariableName variableName)
         {
-            var runtime = this.context.ExecuterContext?.GetExecutionVariables().FirstOrDefault(v => OtterScriptSymbolComparer.Instance.Equals(v.Name.Name, variableName.Name));
-            if (runtime != null)
-                return runtime.GetValue();
-
-            var generic = (IGenericBuildMasterContext)this.context;
-            var global = StoredProcs.Variables_GetVariableValues(generic.EnvironmentId, generic.ServerId, generic.ApplicationGroupId, generic.ApplicationId, generic.DeployableId, generic.ReleaseNumber, generic.BuildNumber, generic.ExecutionId)
-                .Enumerate()
-                .FirstOrDefault(v => string.Equals(v.Variable_Name, variableName.Name, StringComparison.OrdinalIgnoreCase));
-            if (global != null)
-                return global.Value_Text;
+            var variable = this.context.ExecuterContext?.TryGetVariable(variableName);
+            if (variable != null)
+                return variable.GetValue();
 
             if (DirectoryVariables.Contains(variableName.Name, StringComparer.OrdinalIgnoreCase))
                 return this.context.ResolvePath(null);
