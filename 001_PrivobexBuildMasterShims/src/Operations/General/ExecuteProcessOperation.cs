@@ -47,19 +47,11 @@ namespace Privobex.BuildMaster.Shims.Operations.General
             context.Agent.GetService<IFileOperationsExecuter>().CreateDirectory(startInfo.WorkingDirectory);
             this.LogDebug($"Executing {startInfo.FileName} {startInfo.Arguments}");
 
-            using (var process = context.Agent.GetService<IRemoteProcessExecuter<ITextDataProcess>>().CreateProcess(startInfo))
-            {
-                process.OutputDataReceived += (s, e) => this.LogInformation(e.Data);
-                process.ErrorDataReceived += (s, e) => this.Log(this.ErrorLevel, e.Data);
-                process.Start();
-                await process.DelayUntilExit(context.CancellationToken);
-
-                int exitCode = process.ExitCode;
-                if (this.IsSuccess(exitCode))
-                    this.LogDebug("Process exited with code " + exitCode);
-                else
-                    this.LogError("Process exited with code " + exitCode);
-            }
+            int exitCode = await new ShimFactory().ExecuteCommandLineAsync(context, startInfo, line => this.LogInformation(line), line => this.Log(this.ErrorLevel, line));
+            if (this.IsSuccess(exitCode))
+                this.LogDebug("Process exited with code " + exitCode);
+            else
+                this.LogError("Process exited with code " + exitCode);
         }
 
         private bool IsSuccess(int exitCode)
