@@ -107,7 +107,7 @@ namespace Privobex.BuildMaster.Shims.Tests
         [InlineData("Export", null, "missing", null, null)]
         public async Task ConfigFile_IsChosenByDeployableNameOrPathAndVersion(string kind, string deployable, string name, string file, string text)
         {
-            var target = this.Dir("dst");
+            var target = kind == "Deploy" ? this.Dir("dst") : Path.Combine(this.root, "new", "dst");
             ActionBase action = kind == "Deploy"
                 ? new DeployConfigurationFileAction { ConfigurationFileName = name, InstanceName = "Prod", OverriddenSourceDirectory = target }
                 : new ExportConfigurationFileAction { ConfigurationFileName = name, InstanceName = "Prod", OverriddenSourceDirectory = target, CustomFileName = "out.config" };

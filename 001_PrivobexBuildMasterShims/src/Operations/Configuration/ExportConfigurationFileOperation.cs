@@ -76,6 +76,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Configuration
             var fileOps = context.Agent.GetService<IFileOperationsExecuter>();
             var filePath = PathEx.Combine(context.ResolvePath(this.TargetDirectory), Util.CoalesceStr(this.CustomFileName, configFile.FilePath_Text));
             this.LogDebug($"Writing configuration file to {filePath}...");
+            fileOps.CreateDirectory(PathEx.GetDirectoryName(filePath));
             using var stream = fileOps.OpenFile(filePath, FileMode.Create, FileAccess.Write);
             using var writer = new StreamWriter(stream, new UTF8Encoding(false));
 
