@@ -75,6 +75,20 @@ namespace Privobex.BuildMaster.Shims.Tests
         }
 
         [Fact]
+        public async Task Artifact_OfANamedDeployable_IsRecordedAndDeployedUnderItsId()
+        {
+            var source = this.Dir("src", "a.txt");
+            var target = this.Dir("dst");
+            var script = $"for server Local\n{{\n    Create-Artifact Named (Deployable: Web, From: \"{source}\");\n    for deployable Web\n    {{\n        Deploy-Artifact (Name: Named, To: \"{target}\");\n    }}\n}}\n";
+
+            var status = await new Plans().RunAsync(script: script);
+
+            Assert.Equal(ExecutionStatus.Succeeded, status);
+            Assert.Equal(new[] { "a.txt" }, this.List(target));
+            Assert.Single(StoredProcs.Table<Data.Tables.Artifacts>(), a => a.Artifact_Name == "Named" && a.Deployable_Id == 5);
+        }
+
+        [Fact]
         public async Task DeployArtifact_SkipsEntriesOutsideTheTarget()
         {
             var zip = Util.Artifacts.GetFullArtifactPath(CoreExConfig.ArtifactsBasePath, 1, "1.0", "3", 0, "Evil");

@@ -61,10 +61,10 @@ namespace Privobex.BuildMaster.Shims.Tests
             return (ImportedPlan)new ShimFactory().ImportDeploymentPlan(1);
         }
 
-        public async Task<string> RunAsync(Action<DeploymentPlanExecuter> setup = null)
+        public async Task<string> RunAsync(Action<DeploymentPlanExecuter> setup = null, string script = null)
         {
             var plan = this.Import();
-            StoredProcs.Plans_UpdateOtterScript(1, Encoding.UTF8.GetBytes(plan.Script)).Execute();
+            StoredProcs.Plans_UpdateOtterScript(1, Encoding.UTF8.GetBytes(script ?? plan.Script)).Execute();
             var executer = (DeploymentPlanExecuter)new ShimFactory().CreateExecuter(StoredProcs.Builds_GetExecution(1).Enumerate().First());
             setup?.Invoke(executer);
             await executer.ExecuteAsync();

@@ -83,7 +83,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Artifacts
                     return;
                 }
 
-                deployableId = context.DeployableId;
+                deployableId = deployable.DeployableId;
             }
             else
             {

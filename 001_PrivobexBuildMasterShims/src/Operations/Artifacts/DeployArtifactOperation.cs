@@ -63,13 +63,14 @@ namespace Privobex.BuildMaster.Shims.Operations.Artifacts
             var deployableId = context.DeployableId;
             if (!string.IsNullOrWhiteSpace(this.DeployableName))
             {
-                if (context.GetDeployable(this.DeployableName) == null)
+                var deployable = context.GetDeployable(this.DeployableName);
+                if (deployable == null)
                 {
                     this.LogError($"Could not resolve deployable {this.DeployableName}. Make sure it is included in the current release.");
                     return;
                 }
 
-                deployableId = context.DeployableId;
+                deployableId = deployable.DeployableId;
             }
 
             var fileOps = context.Agent.GetService<IFileOperationsExecuter>();

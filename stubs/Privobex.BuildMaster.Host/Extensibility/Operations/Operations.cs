@@ -72,6 +72,7 @@ namespace Privobex.BuildMaster.Extensibility.Operations
 
     public interface IDeployableInfo
     {
+        int DeployableId { get; }
         bool IsImported { get; }
     }
 
