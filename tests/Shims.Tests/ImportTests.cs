@@ -1,5 +1,6 @@
 using System.Linq;
 using Privobex.BuildMaster.Extensibility.Actions.Artifacts;
+using Privobex.BuildMaster.Extensibility.Actions.Database;
 using Privobex.BuildMaster.Extensibility.Actions.Files;
 using Privobex.BuildMaster.Extensibility.Actions.General;
 using Privobex.BuildMaster.Extensibility.Actions.HTTP;
@@ -20,6 +21,8 @@ namespace Privobex.BuildMaster.Shims.Tests
             { new HttpGetAction { Url = "http://h/", HttpMethod = "POST", SaveResponseBodyAsVariable = true }, "Http-Get|Url: http://h/|Method: POST|ResponseBodyVariable: HttpResponseBody" },
             { new TransferFilesAction { SourceDirectory = "/s", TargetDirectory = "/t", IncludeFileMasks = new[] { "\\*.html", "!/a/*.tmp" } }, "Transfer-Files|FromDirectory: /s|ToDirectory: /t|Include: @(**.html)|Exclude: @(a/**.tmp)" },
             { new CommandLineAction { ExePath = "x", Arguments = "${Dir}/${FUNC(a,${B})} %%" }, "Arguments: \"$Dir/$FUNC(a, $B) %%\"" },
+            { new BackupDatabaseAction { ProviderName = "P", DbName = "Sales", BackupPath = "rel.bak" }, "Backup-Database|To: $CurrentDirectory/rel.bak" },
+            { new TransferFilesAction { TargetDirectory = "/t" }, "Transfer-Files|FromDirectory: $SourceDirectory|ToDirectory: /t" },
         };
 
         public static TheoryData<PredicateBase, string> Predicates => new TheoryData<PredicateBase, string>

@@ -11,6 +11,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.Actions.Database;
+using Privobex.BuildMaster.Extensibility.Actions.Files;
 using Privobex.BuildMaster.Extensibility.Actions.General;
 using Privobex.BuildMaster.Extensibility.Actions.IssueTracking;
 using Privobex.BuildMaster.Extensibility.Actions.SourceControl;
@@ -40,10 +41,11 @@ namespace Privobex.BuildMaster.Shims.Tests
         }
 
         [Fact]
-        public async Task BackupDatabase_BacksUpThroughTheAgentJob()
+        public async Task BackupDatabase_BacksUpThroughTheAgentJobIntoTheWorkingFolder()
         {
             var status = await this.Plan(new TestDatabase { Folder = this.dir })
-                .Action(new BackupDatabaseAction { ProviderName = "P", DbName = "Main", BackupPath = "main.bak", OverriddenSourceDirectory = this.dir })
+                .Action(new BackupDatabaseAction { ProviderName = "P", DbName = "Main", BackupPath = "main.bak" })
+                .Action(new TransferFilesAction { TargetDirectory = this.dir, IncludeFileMasks = new[] { "main.bak" } })
                 .RunAsync();
 
             Assert.Equal(ExecutionStatus.Succeeded, status);

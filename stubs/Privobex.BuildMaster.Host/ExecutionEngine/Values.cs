@@ -410,6 +410,14 @@ namespace Privobex.ExecutionEngine.Variables
                 {
                     expression = ParseDollar(s, ref i, support);
                 }
+                else if (c == '$' && support.HasFlag(VariableSupportCodes.DollarSigns) && i + 1 < s.Length && (char.IsLetter(s[i + 1]) || s[i + 1] == '_'))
+                {
+                    int end = i + 1;
+                    while (end < s.Length && ProcessedString.IsNameChar(s[end]))
+                        end++;
+                    expression = new VariableOrFunctionExpression(s.Substring(i + 1, end - i - 1));
+                    i = end;
+                }
                 else if (c == '%' && support.HasFlag(VariableSupportCodes.PercentSigns))
                 {
                     int end = i + 1;
