@@ -36,7 +36,7 @@ namespace Privobex.ExecutionEngine
 
         public string Name { get; }
         public RuntimeValueType Type { get; }
-        internal bool IsSimple => this.Name.Length > 0 && (char.IsLetter(this.Name[0]) || this.Name[0] == '_') && this.Name.All(Variables.ProcessedString.IsNameChar);
+        internal bool IsSimple => this.Name.Length > 0 && Variables.ProcessedString.SimpleNameEnd(this.Name, 0) == this.Name.Length;
 
         public override string ToString() => (this.Type == RuntimeValueType.Scalar ? "$" : "@") + (this.IsSimple ? this.Name : "{" + this.Name + "}");
     }
@@ -203,6 +203,16 @@ namespace Privobex.ExecutionEngine.Variables
         public override string ToString() => Write(this.Values, false);
 
         internal static bool IsNameChar(char c) => char.IsLetterOrDigit(c) || c == '_';
+        internal static int SimpleNameEnd(string s, int start)
+        {
+            if (start >= s.Length || !(char.IsLetter(s[start]) || s[start] == '_'))
+                return start;
+
+            int end = start;
+            while (end < s.Length && IsNameChar(s[end]))
+                end++;
+            return end;
+        }
 
         internal static string Write(IReadOnlyList<TextValueBase> values, bool inArguments)
         {
@@ -292,11 +302,9 @@ namespace Privobex.ExecutionEngine.Variables
                 return new FunctionTextValue(new RuntimeVariableName(name, RuntimeValueType.Scalar), args);
             }
 
-            int j = i + 1;
-            if (j >= s.Length || !(char.IsLetter(s[j]) || s[j] == '_'))
+            int j = SimpleNameEnd(s, i + 1);
+            if (j == i + 1)
                 return null;
-            while (j < s.Length && IsNameChar(s[j]))
-                j++;
 
             name = s.Substring(i + 1, j - i - 1);
             i = j;
@@ -410,13 +418,14 @@ namespace Privobex.ExecutionEngine.Variables
                 {
                     expression = ParseDollar(s, ref i, support);
                 }
-                else if (c == '$' && support.HasFlag(VariableSupportCodes.DollarSigns) && i + 1 < s.Length && (char.IsLetter(s[i + 1]) || s[i + 1] == '_'))
+                else if (c == '$' && support.HasFlag(VariableSupportCodes.DollarSigns))
                 {
-                    int end = i + 1;
-                    while (end < s.Length && ProcessedString.IsNameChar(s[end]))
-                        end++;
-                    expression = new VariableOrFunctionExpression(s.Substring(i + 1, end - i - 1));
-                    i = end;
+                    int end = ProcessedString.SimpleNameEnd(s, i + 1);
+                    if (end > i + 1)
+                    {
+                        expression = new VariableOrFunctionExpression(s.Substring(i + 1, end - i - 1));
+                        i = end;
+                    }
                 }
                 else if (c == '%' && support.HasFlag(VariableSupportCodes.PercentSigns))
                 {
