@@ -92,6 +92,34 @@ namespace Privobex.BuildMaster.Shims.Tests
         }
 
         [Fact]
+        public async Task LegacyAction_WhoseContextFailsToStart_LogsTheError()
+        {
+            var file = Path.GetTempFileName();
+            var status = await new Plans().Group("G", "Server_Id", 1, "Server_Name", "Local")
+                .Action(new TestAction { Text = "legacy", OverriddenTargetDirectory = file })
+                .RunAsync();
+
+            File.Delete(file);
+            Assert.Equal(ExecutionStatus.Failed, status);
+            Assert.Contains("Unhandled exception: System.IO.IOException", Plans.Log);
+        }
+
+        [Fact]
+        public async Task LegacyAction_WithOnlyItsTargetOverridden_KeepsTheWorkingFiles()
+        {
+            var target = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(target, "out.txt"), "out");
+            var status = await new Plans().Group("G", "Server_Id", 1, "Server_Name", "Local")
+                .Action(new CommandLineAction { ExePath = "/bin/sh", Arguments = "-c \"echo kept > kept.txt\"" })
+                .Action(new TestAction { Text = "legacy", OverriddenTargetDirectory = target })
+                .Action(new CommandLineAction { ExePath = "/bin/sh", Arguments = "-c \"cat kept.txt\"" })
+                .RunAsync();
+
+            Directory.Delete(target, true);
+            Assert.Equal(ExecutionStatus.Succeeded, status);
+        }
+
+        [Fact]
         public async Task GlobalVariables_AreEvaluatedInArguments()
         {
             var status = await new Plans()

@@ -22,6 +22,7 @@ namespace Privobex.BuildMaster.Shims.Tests
             { new TransferFilesAction { SourceDirectory = "/s", TargetDirectory = "/t", IncludeFileMasks = new[] { "\\*.html", "!/a/*.tmp" } }, "Transfer-Files|FromDirectory: /s|ToDirectory: /t|Include: @(**.html)|Exclude: @(a/**.tmp)" },
             { new CommandLineAction { ExePath = "x", Arguments = "${Dir}/${FUNC(a,${B})} %%" }, "Arguments: \"$Dir/$FUNC(a, $B) %%\"" },
             { new BackupDatabaseAction { ProviderName = "P", DbName = "Sales", BackupPath = "rel.bak" }, "Backup-Database|To: $CurrentDirectory/rel.bak" },
+            { new BackupDatabaseAction { ProviderName = "P", DbName = "Sales", BackupPath = "x.bak", OverriddenSourceDirectory = "${F(a)}/db" }, "To: $F(a)/db/x.bak" },
             { new TransferFilesAction { TargetDirectory = "/t" }, "Transfer-Files|FromDirectory: $SourceDirectory|ToDirectory: /t" },
         };
 

@@ -35,7 +35,7 @@ namespace Privobex.BuildMaster.Shims.ActionConverters
                 {
                     ProviderName = context.ConvertLegacyExpression(action.ProviderName),
                     DatabaseName = context.ConvertLegacyExpression(action.DbName),
-                    BackupPath = context.ConvertLegacyExpression(PathEx.Combine(Util.CoalesceStr(context.ConvertLegacyExpression(action.OverriddenSourceDirectory), "$CurrentDirectory"), action.BackupPath))
+                    BackupPath = PathEx.Combine(Util.CoalesceStr(context.ConvertLegacyExpression(action.OverriddenSourceDirectory), "$CurrentDirectory"), context.ConvertLegacyExpression(action.BackupPath))
                 };
             }
         }

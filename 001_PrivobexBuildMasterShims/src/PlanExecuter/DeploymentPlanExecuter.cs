@@ -140,8 +140,6 @@ namespace Privobex.BuildMaster.Shims.PlanExecuter
 
                 try
                 {
-                    actx.Initialize();
-
                     logger.MessageLogged += (s, e) =>
                     {
                         try
@@ -156,6 +154,8 @@ namespace Privobex.BuildMaster.Shims.PlanExecuter
                         }
                         catch { }
                     };
+
+                    actx.Initialize();
 
                     logger.ExecuteAction(false, false);
 

@@ -63,7 +63,7 @@ namespace Privobex.BuildMaster.Shims.PlanExecuter
                 var dir = fileOps.GetDirectoryEntry(new GetDirectoryEntryCommand { Path = this.TargetDirectory, Recurse = true, IncludeRootPath = true });
                 if (dir.Entry.Files.Any() || dir.Entry.SubDirectories.Any())
                 {
-                    if (string.IsNullOrEmpty(this.sourceOverride))
+                    if (string.IsNullOrEmpty(this.sourceOverride) && string.IsNullOrEmpty(this.targetOverride))
                         fileOps.DeleteDirectories(new[] { this.SourceDirectory });
 
                     if (string.IsNullOrEmpty(this.targetOverride))
