@@ -75,6 +75,12 @@ namespace Privobex.BuildMaster.Uninstaller
                     group2.Invoke("Add", new object[] { userPath });
             }
             catch { }
+
+            if (group != null)
+                group.Dispose();
+            if (group2 != null)
+                group2.Dispose();
+            root.Dispose();
         }
     }
 
@@ -217,12 +223,16 @@ namespace Privobex.BuildMaster.Uninstaller
             {
                 foreach (DirectoryEntry entry in service.Children)
                 {
-                    var bindings = (GetProperty(entry, "ServerBindings") ?? "").ToString();
-                    if (!string.IsNullOrEmpty(bindings))
+                    var value = GetProperty(entry, "ServerBindings");
+                    foreach (var binding in value as object[] ?? new[] { value })
                     {
-                        int? p = ExtractPort(bindings);
-                        if (p == port)
-                            return (GetProperty(entry, "ServerComment") ?? "").ToString();
+                        var bindings = (binding ?? "").ToString();
+                        if (!string.IsNullOrEmpty(bindings))
+                        {
+                            int? p = ExtractPort(bindings);
+                            if (p == port)
+                                return (GetProperty(entry, "ServerComment") ?? "").ToString();
+                        }
                     }
                 }
             }
@@ -319,12 +329,16 @@ namespace Privobex.BuildMaster.Uninstaller
                 Arguments = string.Format("-s W3SVC/{0}/ROOT", siteId)
             };
 
-            var p = new Process
+            using (var p = new Process
             {
                 StartInfo = psi
-            };
-            p.Start();
-            p.WaitForExit(60000);
+            })
+            {
+                p.Start();
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
+                p.WaitForExit(60000);
+            }
         }
     }
 
@@ -342,7 +356,7 @@ namespace Privobex.BuildMaster.Uninstaller
         {
             using (var man = new ServerManager())
             {
-                var pool = man.ApplicationPools.Add(name);
+                var pool = man.ApplicationPools[name] ?? man.ApplicationPools.Add(name);
                 pool.ManagedPipelineMode = ManagedPipelineMode.Classic;
                 pool.ManagedRuntimeVersion = "v2.0";
                 pool.ProcessModel.IdleTimeout = TimeSpan.FromMinutes(10);
@@ -389,7 +403,7 @@ namespace Privobex.BuildMaster.Uninstaller
         {
             using (var man = new ServerManager())
             {
-                var site = man.Sites.Add(name, path, port);
+                var site = FindItem(man.Sites, s => s.Name == name) ?? man.Sites.Add(name, "http", string.Format("*:{0}:{1}", port, hostName), path);
                 site.ApplicationDefaults.ApplicationPoolName = appPool;
                 man.CommitChanges();
             }

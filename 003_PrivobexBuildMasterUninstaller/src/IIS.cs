@@ -75,6 +75,12 @@ namespace Privobex.BuildMaster.Uninstaller
                 // get an exception here when installing to an IIS 5.1 and IIS 6.0 
                 // web server, and we ignore it.
             }
+
+            if (iis_wpg != null)
+                iis_wpg.Dispose();
+            if (iis_iusrs != null)
+                iis_iusrs.Dispose();
+            machine.Dispose();
         }
     }
 
@@ -225,12 +231,16 @@ namespace Privobex.BuildMaster.Uninstaller
             {
                 foreach (DirectoryEntry site in sites.Children)
                 {
-                    var serverBindings = (GetProperty(site, "ServerBindings") ?? "").ToString();
-                    if (!string.IsNullOrEmpty(serverBindings))
+                    var value = GetProperty(site, "ServerBindings");
+                    foreach (var binding in value as object[] ?? new[] { value })
                     {
-                        var sitePort = this.ExtractPort(serverBindings);
-                        if (sitePort == port)
-                            return (GetProperty(site, "ServerComment") ?? "").ToString();
+                        var serverBindings = (binding ?? "").ToString();
+                        if (!string.IsNullOrEmpty(serverBindings))
+                        {
+                            var sitePort = this.ExtractPort(serverBindings);
+                            if (sitePort == port)
+                                return (GetProperty(site, "ServerComment") ?? "").ToString();
+                        }
                     }
                 }
             }
@@ -328,10 +338,13 @@ namespace Privobex.BuildMaster.Uninstaller
                 Arguments = string.Format("-s W3SVC/{0}/ROOT", siteId)
             };
 
-            var ai = new System.Diagnostics.Process() { StartInfo = startInfo };
-
-            ai.Start();
-            ai.WaitForExit(60000);
+            using (var ai = new System.Diagnostics.Process() { StartInfo = startInfo })
+            {
+                ai.Start();
+                ai.BeginOutputReadLine();
+                ai.BeginErrorReadLine();
+                ai.WaitForExit(60000);
+            }
         }
         #endregion
 
@@ -348,7 +361,7 @@ namespace Privobex.BuildMaster.Uninstaller
         {
             using (var server = new ServerManager())
             {
-                var ap = server.ApplicationPools.Add(name);
+                var ap = server.ApplicationPools[name] ?? server.ApplicationPools.Add(name);
 
                 ap.ManagedPipelineMode = ManagedPipelineMode.Classic;
                 ap.ManagedRuntimeVersion = "v2.0";
@@ -393,7 +406,7 @@ namespace Privobex.BuildMaster.Uninstaller
         {
             using (var server = new ServerManager())
             {
-                server.Sites.Add(name, path, port).ApplicationDefaults.ApplicationPoolName = appPool;
+                (FindItem(server.Sites, s => s.Name == name) ?? server.Sites.Add(name, "http", string.Format("*:{0}:{1}", port, hostName), path)).ApplicationDefaults.ApplicationPoolName = appPool;
                 server.CommitChanges();
             }
         }
@@ -416,6 +429,7 @@ namespace Privobex.BuildMaster.Uninstaller
             {
                 var appPool = server.ApplicationPools[name + "AppPool"];
                 appPool.ManagedPipelineMode = ManagedPipelineMode.Classic;
+                server.CommitChanges();
             }
         }
 

@@ -100,6 +100,9 @@ namespace Microsoft.Web.Administration
 
         public ApplicationPool Add(string name)
         {
+            if (this[name] != null)
+                throw new InvalidOperationException("An application pool named " + name + " already exists.");
+
             var pool = new ApplicationPool { Name = name };
             this.Add(pool);
             return pool;
@@ -129,10 +132,13 @@ namespace Microsoft.Web.Administration
 
     public sealed class SiteCollection : Collection<Site>
     {
-        public Site Add(string name, string physicalPath, int port)
+        public Site Add(string name, string bindingProtocol, string bindingInformation, string physicalPath)
         {
+            if (this.Any(s => s.Name == name))
+                throw new InvalidOperationException("A site named " + name + " already exists.");
+
             var site = new Site { Name = name, PhysicalPath = physicalPath };
-            site.Bindings.Add(new Binding { BindingInformation = "*:" + port + ":" });
+            site.Bindings.Add(new Binding { BindingInformation = bindingInformation });
             this.Add(site);
             return site;
         }

@@ -53,9 +53,10 @@ namespace Privobex.BuildMaster.Uninstaller.Tests
             var webTemp = Folder("webTemp");
             Settings(service, "App_appSettings.config", "Core.BaseWorkingDirectory", serviceTemp, "Core.DbConnectionString", "Data Source=127.0.0.1,1;Initial Catalog=BuildMaster;Connect Timeout=1");
             Settings(web, "Web_appSettings.config", "Core.BaseWorkingDirectory", webTemp);
-            Install("BuildMaster", "ServicePath", service, "WebPath", web);
+            var uninstaller = Load("PrivobexBuildMasterUninstaller");
+            Install(uninstaller, "BuildMaster", "ServicePath", service, "WebPath", web);
 
-            Uninstall("PrivobexBuildMasterUninstaller", "UninstallBuildMasterTask", "DeleteTempDirectories", "DeleteExtensions", "DeleteArtifacts", "DeleteDatabase");
+            Uninstall(uninstaller, "UninstallBuildMasterTask", "DeleteTempDirectories", "DeleteExtensions", "DeleteArtifacts", "DeleteDatabase");
 
             Check(!Directory.Exists(service) && !Directory.Exists(web), "install folders deleted");
             Check(!Directory.Exists(serviceTemp) && !Directory.Exists(webTemp), "temp folders deleted");
@@ -68,9 +69,10 @@ namespace Privobex.BuildMaster.Uninstaller.Tests
             var root = Folder("agent");
             var extensions = Folder("extensions");
             Settings(root, "Web_appSettings.config", "Core.BaseWorkingDirectory", Path.GetFullPath("temp"), "Agent.AgentExtensionsPath", extensions);
-            Install("BuildMasterAgent", "RootPath", root);
+            var uninstaller = Load("PrivobexBuildMasterAgentUninstaller");
+            Install(uninstaller, "BuildMasterAgent", "RootPath", root);
 
-            Uninstall("PrivobexBuildMasterAgentUninstaller", "Agent.UninstallAgentTask", "DeleteTempDirectory");
+            Uninstall(uninstaller, "Agent.UninstallAgentTask", "DeleteTempDirectory");
 
             Check(!Directory.Exists(root), "install folder deleted");
             Check(Directory.Exists(extensions), "extensions folder kept");
@@ -114,7 +116,8 @@ namespace Privobex.BuildMaster.Uninstaller.Tests
                 .Save(Path.Combine(folder, file));
         }
 
-        private static void Install(string product, params string[] values)
+        // The uninstaller's own IIS code makes the pool and site twice, as a rerun of the install does, then sets the pool back to classic.
+        private static void Install(Assembly uninstaller, string product, params string[] values)
         {
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Privobex\" + product))
             {
@@ -124,22 +127,39 @@ namespace Privobex.BuildMaster.Uninstaller.Tests
 
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + product).Close();
 
+            var iis = uninstaller.GetType("Privobex.BuildMaster.Uninstaller.IIS", true).GetProperty("Current").GetValue(null);
+            for (int i = 0; i < 2; i++)
+            {
+                iis.GetType().GetMethod("CreateAppPool").Invoke(iis, new object[] { product + "AppPool", "LocalSystem", null });
+                iis.GetType().GetMethod("CreateWebSite").Invoke(iis, new object[] { product, values[1], product + "AppPool", 80, "host" });
+            }
+
             using (var manager = new ServerManager())
             {
-                manager.ApplicationPools.Add(product + "AppPool");
-                manager.Sites.Add(product, values[1], 80).ApplicationDefaults.ApplicationPoolName = product + "AppPool";
-                manager.Sites.Add("Other", Path.GetTempPath(), 81);
+                manager.ApplicationPools[product + "AppPool"].ManagedPipelineMode = ManagedPipelineMode.Integrated;
+                manager.Sites.Add("Other", "http", "*:81:", Path.GetTempPath());
                 manager.CommitChanges();
+            }
+
+            iis.GetType().GetMethod("UpdateWebSiteConfiguration").Invoke(iis, new object[] { product });
+            using (var manager = new ServerManager())
+            {
+                Check(manager.ApplicationPools.Single().ManagedPipelineMode == ManagedPipelineMode.Classic, "pool set to classic");
+                Check(manager.Sites[0].Bindings.Single().BindingInformation == "*:80:host", "site bound to its host name");
             }
         }
 
-        private static void Uninstall(string assemblyName, string taskName, params string[] options)
+        private static Assembly Load(string assemblyName)
         {
             var bin = Path.GetDirectoryName(typeof(Program).Assembly.Location);
             var app = Directory.CreateDirectory("app").FullName;
             File.Copy(Path.Combine(bin, assemblyName + ".exe"), Path.Combine(app, assemblyName + ".exe"));
+            return Assembly.LoadFrom(Path.Combine(app, assemblyName + ".exe"));
+        }
 
-            var task = Assembly.LoadFrom(Path.Combine(app, assemblyName + ".exe")).GetType("Privobex.BuildMaster.Uninstaller." + taskName, true);
+        private static void Uninstall(Assembly uninstaller, string taskName, params string[] options)
+        {
+            var task = uninstaller.GetType("Privobex.BuildMaster.Uninstaller." + taskName, true);
             var uninstall = task.GetMethods().Single(m => m.Name == "Uninstall" && m.GetParameters().Length == 1);
             var values = Activator.CreateInstance(uninstall.GetParameters()[0].ParameterType);
             foreach (var option in options)
