@@ -121,26 +121,26 @@ namespace Privobex.BuildMaster.Shims.PlanExecuter
                 else
                     actx = new LegacyActionExecutionContext(bmContext);
 
-                var tx = new StandardVariableEvaluationContext(actx, actx.Variables);
+                var variableContext = new StandardVariableEvaluationContext(actx, actx.Variables);
 
-                Util.Variables.ApplyVariableReplacementsToPersistentProperties((IExtensible)config, tx);
+                Util.Variables.ApplyVariableReplacementsToPersistentProperties(config, variableContext);
 
                 var extConfig = !string.IsNullOrEmpty(profile) ? StoredProcs.ExtensionConfiguration_GetConfiguration($"{config.GetType().FullName},{config.GetType().Assembly.GetName().Name}", profile).Execute().First() : null;
 
-                string configString = ((object)config.GetActionDescription().ShortDescription).ToString();
+                string configString = config.GetActionDescription().ShortDescription.ToString();
 
                 int actionScopeId = StoredProcs.Executions_CreateLogScope(
                     this.Execution.Execution_Id,
                     PrivobexLib.UTF8Encoding.GetBytes(configString),
-                    context.ScopeName == null ? null : (int?)this.logScopes.GetValueOrDefault(context.ScopeName)?.ScopeSequence,
+                    context.ScopeName == null ? null : this.logScopes.GetValueOrDefault(context.ScopeName)?.ScopeSequence,
                     DateTime.UtcNow
                 ).Execute().Value;
 
-                var logger = new LegacyActionExecuter(config, actx, extConfig?.ExtensionConfiguration_Id);
+                var legacyExecuter = new LegacyActionExecuter(config, actx, extConfig?.ExtensionConfiguration_Id);
 
                 try
                 {
-                    logger.MessageLogged += (s, e) =>
+                    legacyExecuter.MessageLogged += (s, e) =>
                     {
                         try
                         {
@@ -157,16 +157,16 @@ namespace Privobex.BuildMaster.Shims.PlanExecuter
 
                     actx.Initialize();
 
-                    logger.ExecuteAction(false, false);
+                    legacyExecuter.ExecuteAction(false, false);
 
-                    if (!logger.ErrorLogged)
+                    if (!legacyExecuter.ErrorLogged)
                         actx.Cleanup();
 
-                    return logger.ErrorLogged ? ExecutionStatus.Error : ExecutionStatus.Normal;
+                    return legacyExecuter.ErrorLogged ? ExecutionStatus.Error : ExecutionStatus.Normal;
                 }
                 catch (Exception ex)
                 {
-                    logger.LogError("Unhandled exception: " + ex.ToString());
+                    legacyExecuter.LogError("Unhandled exception: " + ex.ToString());
                     return ExecutionStatus.Error;
                 }
                 finally
@@ -395,13 +395,13 @@ namespace Privobex.BuildMaster.Shims.PlanExecuter
 
                 logger?.LogDebug("Cleaning up...");
 
-                ServerInfo[] s;
+                ServerInfo[] servers;
                 lock (this.servers)
-                    s = this.servers.Values.ToArray();
+                    servers = this.servers.Values.ToArray();
 
-                var tasks = new Task[s.Length];
-                for (int i = 0; i < s.Length; i++)
-                    tasks[i] = s[i].DeleteExecutionTempDirectoryAsync(this.Execution.Execution_Id, logger);
+                var tasks = new Task[servers.Length];
+                for (int i = 0; i < servers.Length; i++)
+                    tasks[i] = servers[i].DeleteExecutionTempDirectoryAsync(this.Execution.Execution_Id, logger);
 
                 await Task.WhenAll(tasks);
 

@@ -31,7 +31,7 @@ namespace Privobex.BuildMaster.Shims.PlanExecuter
 
         private void Action_MessageLogged(object sender, LogMessageEventArgs e)
         {
-            if ((int)e.Level >= (int)MessageLevel.Error)
+            if (e.Level >= MessageLevel.Error)
                 this.ErrorLogged = true;
 
             var messageLogged = this.MessageLogged;

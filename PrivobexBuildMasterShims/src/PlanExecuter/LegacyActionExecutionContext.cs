@@ -12,14 +12,14 @@ namespace Privobex.BuildMaster.Shims.PlanExecuter
     {
         protected readonly BuildMasterExecutionContext context;
         private readonly Lazy<Dictionary<string, string>> variables;
-        private readonly Lazy<long> getNumericReleaseNumber;
+        private readonly Lazy<long> numericReleaseNumber;
 
         public LegacyActionExecutionContext(BuildMasterExecutionContext context)
         {
             this.context = context;
             this.CancellationToken = new LegacyActionCancellationToken(context.CancellationToken);
             this.variables = new Lazy<Dictionary<string, string>>(this.GetVariables);
-            this.getNumericReleaseNumber = new Lazy<long>(this.GetNumericReleaseNumber);
+            this.numericReleaseNumber = new Lazy<long>(this.GetNumericReleaseNumber);
         }
 
         public IActionCancellationToken CancellationToken { get; }
@@ -30,7 +30,7 @@ namespace Privobex.BuildMaster.Shims.PlanExecuter
         public int EnvironmentId => this.context.EnvironmentId ?? 0;
         public int ExecutionId => this.context.ExecutionId;
         public int ExecutionPlanActionId => 0;
-        public long NumericReleaseNumber => this.getNumericReleaseNumber.Value;
+        public long NumericReleaseNumber => this.numericReleaseNumber.Value;
         public string ReleaseNumber => this.context.ReleaseNumber;
         public int? ServerId => this.context.ServerId;
         public int? WorkflowId => this.context.WorkflowId;

@@ -139,7 +139,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Artifacts
                             this.LogDebug($"Capturing empty directory {item.FullName}...");
 
                         var entryPath = GetZipEntryPath(sourcePath, item.FullName) + "/";
-                        var zipEntry = zipFile.CreateEntry(entryPath);
+                        zipFile.CreateEntry(entryPath);
                     }
                 }
             }

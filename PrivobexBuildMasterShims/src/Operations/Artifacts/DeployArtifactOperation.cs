@@ -35,7 +35,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Artifacts
 
         [ScriptAlias("LogVerbose")]
         [Description("When set to true, the operation will write to the logs more aggressively than normal. The default is false.")]
-        public bool VeboseLogging { get; set; }
+        public bool VerboseLogging { get; set; }
 
         protected override ExtendedRichDescription GetDescription(IOperationConfiguration config)
         {
@@ -76,7 +76,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Artifacts
             var fileOps = context.Agent.GetService<IFileOperationsExecuter>();
             var targetPath = context.ResolvePath(this.TargetDirectory);
 
-            if (this.VeboseLogging)
+            if (this.VerboseLogging)
                 this.LogDebug($"Ensuring that {targetPath} exists...");
             fileOps.CreateDirectory(targetPath);
 
@@ -95,7 +95,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Artifacts
                 deployableId ?? 0,
                 this.ArtifactName);
 
-            if (this.VeboseLogging)
+            if (this.VerboseLogging)
                 this.LogDebug("Artifact file is " + artifactFileName);
             if (this.DeployAsZipFile)
             {
@@ -123,7 +123,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Artifacts
 
                         if (entry.FullName.EndsWith("/"))
                         {
-                            if (this.VeboseLogging)
+                            if (this.VerboseLogging)
                                 this.LogDebug($"Creating directory {fileName}...");
 
                             fileOps.CreateDirectory(fileName);
@@ -131,7 +131,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Artifacts
                         else
                         {
 
-                            if (this.VeboseLogging)
+                            if (this.VerboseLogging)
                                 this.LogDebug($"Deploying file {fileName}...");
 
                             fileOps.CreateDirectory(PathEx.GetDirectoryName(fileName));

@@ -48,7 +48,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Configuration
         public override Task ExecuteAsync(IOperationExecutionContext context)
         {
             var configFile = StoredProcs
-                .ConfigurationFiles_GetConfigurationFiles(context.ApplicationId, ((IGenericBuildMasterContext)context).DeployableId, null, null, null)
+                .ConfigurationFiles_GetConfigurationFiles(context.ApplicationId, context.DeployableId, null, null, null)
                 .Execute()
                 .ConfigurationFiles_Extended
                 .Where(f => string.Equals(f.ConfigurationFile_Name, this.ConfigurationFileName, System.StringComparison.OrdinalIgnoreCase) || string.Equals(f.FilePath_Text, this.ConfigurationFileName, System.StringComparison.OrdinalIgnoreCase))
@@ -62,7 +62,7 @@ namespace Privobex.BuildMaster.Shims.Operations.Configuration
             }
 
             var versionNumber = StoredProcs
-                .Releases_GetRelease(context.ApplicationId, ((IGenericBuildMasterContext)context).ReleaseNumber)
+                .Releases_GetRelease(context.ApplicationId, context.ReleaseNumber)
                 .Execute()
                 .ReleaseConfigurationFiles
                 .Where(f =>f.ConfigurationFile_Id == configFile.ConfigurationFile_Id)

@@ -106,14 +106,14 @@ namespace Privobex.BuildMaster.Shims.Operations.Database
                 int scriptId = reader.ReadInt32();
                 string scriptName = reader.ReadString();
                 string scriptText = reader.ReadString();
-                long majorRelease = reader.ReadInt64();
+                long releaseNumber = reader.ReadInt64();
 
                 this.ChangeScripts[i] = new ChangeScript2
                 {
                     Script_Id = scriptId,
                     Script_Name = scriptName,
                     Script_Text = scriptText,
-                    Numeric_Release_Number = majorRelease
+                    Numeric_Release_Number = releaseNumber
                 };
             }
         }

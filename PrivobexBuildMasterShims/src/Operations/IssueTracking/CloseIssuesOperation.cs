@@ -30,7 +30,7 @@ namespace Privobex.BuildMaster.Shims.Operations.IssueTracking
                 foreach (var issue in issues)
                 {
                     this.LogDebug($"Closing issue #{issue.Issue_Id}...");
-                    Data.StoredProcs.Issues_CloseIssue(new int?(issue.Application_Id), new int?(issue.Issue_Id), context.BuildNumber).Execute();
+                    Data.StoredProcs.Issues_CloseIssue(issue.Application_Id, issue.Issue_Id, context.BuildNumber).Execute();
                 }
 
                 this.LogInformation($"{issues.Count} BuildMaster issues closed.");

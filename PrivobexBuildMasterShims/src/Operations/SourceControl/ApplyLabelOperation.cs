@@ -31,7 +31,7 @@ namespace Privobex.BuildMaster.Shims.Operations.SourceControl
                 var lProvider = provider as ILabelingProvider;
                 if (lProvider == null)
                 {
-                    this.LogError("The {0} provider does not support labeling. Consider using the \"Tag\" action instead. For more information, consult the documentation on Source Control Integration.", ((ExtensionPropertiesAttribute)provider.GetType().GetCustomAttribute<ProviderPropertiesAttribute>()).Name);
+                    this.LogError("The {0} provider does not support labeling. Consider using the \"Tag\" action instead. For more information, consult the documentation on Source Control Integration.", provider.GetType().GetCustomAttribute<ProviderPropertiesAttribute>().Name);
                     return Task.FromResult<object>(null);
                 }
 
