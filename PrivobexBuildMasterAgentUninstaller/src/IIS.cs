@@ -135,9 +135,9 @@ namespace Privobex.BuildMaster.Uninstaller
             //Get default ScriptMap value
             using (var siteRoot = new DirectoryEntry("IIS://localhost/w3svc/" + siteId))
             {
-                var oldPath = FindPropertyValue(siteRoot.Properties["ScriptMaps"], ".aspx");
-                if (oldPath != null)
-                    oldPath = "*" + oldPath.Substring(5);
+                var scriptMap = FindPropertyValue(siteRoot.Properties["ScriptMaps"], ".aspx");
+                if (scriptMap != null)
+                    scriptMap = "*" + scriptMap.Substring(5);
 
                 //Stop the site before making any changes
                 if (!isNewSite)
@@ -148,8 +148,8 @@ namespace Privobex.BuildMaster.Uninstaller
                 siteRoot.InvokeSet("AuthFlags", "5"); //Anonymous & Integrated
                 siteRoot.InvokeSet("DefaultDoc", "Default.aspx");
                 siteRoot.InvokeSet("AccessFlags", "513"); //Read & Script
-                if (oldPath != null)
-                    AddOrSetProperty(siteRoot.Properties["ScriptMaps"], "*,", oldPath);
+                if (scriptMap != null)
+                    AddOrSetProperty(siteRoot.Properties["ScriptMaps"], "*,", scriptMap);
                 siteRoot.CommitChanges();
 
                 //Update the root of the application:
@@ -162,8 +162,8 @@ namespace Privobex.BuildMaster.Uninstaller
                         siteRootApp.InvokeSet("AuthFlags", "5"); //Anonymous & Integrated
                         siteRootApp.InvokeSet("DefaultDoc", "Default.aspx");
                         siteRootApp.InvokeSet("AccessFlags", "513"); //Read & Script
-                        if (oldPath != null)
-                            AddOrSetProperty(siteRootApp.Properties["ScriptMaps"], "*,", oldPath);
+                        if (scriptMap != null)
+                            AddOrSetProperty(siteRootApp.Properties["ScriptMaps"], "*,", scriptMap);
                         siteRootApp.CommitChanges();
                     }
                 }
@@ -206,20 +206,20 @@ namespace Privobex.BuildMaster.Uninstaller
             using (var siteRoot = new DirectoryEntry("IIS://localhost/w3svc/" + siteID))
             {
                 //Get default ScriptMap value
-                var oldPath = FindPropertyValue(siteRoot.Properties["ScriptMaps"], ".aspx");
-                if (oldPath != null)
-                    oldPath = "*" + oldPath.Substring(5);
+                var scriptMap = FindPropertyValue(siteRoot.Properties["ScriptMaps"], ".aspx");
+                if (scriptMap != null)
+                    scriptMap = "*" + scriptMap.Substring(5);
 
                 //Update the application:
-                if (oldPath != null)
-                    AddOrSetProperty(siteRoot.Properties["ScriptMaps"], "*,", oldPath);
+                if (scriptMap != null)
+                    AddOrSetProperty(siteRoot.Properties["ScriptMaps"], "*,", scriptMap);
                 siteRoot.CommitChanges();
 
                 //Update the root of the application:
                 using (var siteRootApp = new DirectoryEntry("IIS://localhost/w3svc/" + siteID + "/Root"))
                 {
-                    if (oldPath != null)
-                        AddOrSetProperty(siteRootApp.Properties["ScriptMaps"], "*,", oldPath);
+                    if (scriptMap != null)
+                        AddOrSetProperty(siteRootApp.Properties["ScriptMaps"], "*,", scriptMap);
                     siteRootApp.CommitChanges();
                 }
             }
@@ -338,12 +338,12 @@ namespace Privobex.BuildMaster.Uninstaller
                 Arguments = string.Format("-s W3SVC/{0}/ROOT", siteId)
             };
 
-            using (var ai = new System.Diagnostics.Process() { StartInfo = startInfo })
+            using (var process = new System.Diagnostics.Process() { StartInfo = startInfo })
             {
-                ai.Start();
-                ai.BeginOutputReadLine();
-                ai.BeginErrorReadLine();
-                ai.WaitForExit(60000);
+                process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                process.WaitForExit(60000);
             }
         }
         #endregion

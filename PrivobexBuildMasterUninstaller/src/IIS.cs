@@ -56,30 +56,30 @@ namespace Privobex.BuildMaster.Uninstaller
             var root = new DirectoryEntry("WinNT://" + Environment.MachineName + ",computer");
             var userPath = "WinNT://" + userName.Replace('\\','/') + ",user";
 
-            DirectoryEntry group = null;
+            DirectoryEntry wpgGroup = null;
 
             try
             {
-                group = root.Children.Find("IIS_WPG", "group");
-                if (group != null)
-                    group.Invoke("Add", new object[] { userPath });
+                wpgGroup = root.Children.Find("IIS_WPG", "group");
+                if (wpgGroup != null)
+                    wpgGroup.Invoke("Add", new object[] { userPath });
             }
             catch { }
             
-            DirectoryEntry group2 = null;
+            DirectoryEntry iusrsGroup = null;
 
             try
             {
-                group2 = root.Children.Find("IIS_IUSRS", "group");
-                if (group2 != null)
-                    group2.Invoke("Add", new object[] { userPath });
+                iusrsGroup = root.Children.Find("IIS_IUSRS", "group");
+                if (iusrsGroup != null)
+                    iusrsGroup.Invoke("Add", new object[] { userPath });
             }
             catch { }
 
-            if (group != null)
-                group.Dispose();
-            if (group2 != null)
-                group2.Dispose();
+            if (wpgGroup != null)
+                wpgGroup.Dispose();
+            if (iusrsGroup != null)
+                iusrsGroup.Dispose();
             root.Dispose();
         }
     }

@@ -239,11 +239,11 @@ namespace Privobex.BuildMaster.Uninstaller
                     stream.CopyTo(file);
                 }
 
-                var p = Process.Start(
+                Process.Start(
                     new ProcessStartInfo
                     {
                         FileName = finishFilePath,
-                        Arguments = (string.Format("{0} \"{1}\" \"{2}\"", Process.GetCurrentProcess().Id, typeof(UninstallBuildMasterTask).Assembly.Location, Path.GetDirectoryName(typeof(UninstallBuildMasterTask).Assembly.Location))),
+                        Arguments = string.Format("{0} \"{1}\" \"{2}\"", Process.GetCurrentProcess().Id, typeof(UninstallBuildMasterTask).Assembly.Location, Path.GetDirectoryName(typeof(UninstallBuildMasterTask).Assembly.Location)),
                         CreateNoWindow = true,
                         UseShellExecute = false
                     }

@@ -81,7 +81,7 @@ namespace Privobex.BuildMaster.Uninstaller.Agent
 
         private static void GetConfigInfo(string rootPath, out string tempPath, out string extensionsPath)
         {
-            string path = Path.Combine(Path.Combine(rootPath, "App_appSettings.config"));
+            string path = Path.Combine(rootPath, "App_appSettings.config");
             if (!File.Exists(path))
                 path = Path.Combine(rootPath, "Web_appSettings.config");
 
