@@ -58,16 +58,15 @@ namespace Privobex.BuildMaster.Shims.PlanExecuter
 
             fileOps.ClearFolder(this.TempDirectory);
 
-            if (string.IsNullOrEmpty(this.sourceOverride) || string.IsNullOrEmpty(this.targetOverride))
+            if (string.IsNullOrEmpty(this.targetOverride))
             {
                 var dir = fileOps.GetDirectoryEntry(new GetDirectoryEntryCommand { Path = this.TargetDirectory, Recurse = true, IncludeRootPath = true });
                 if (dir.Entry.Files.Any() || dir.Entry.SubDirectories.Any())
                 {
-                    if (string.IsNullOrEmpty(this.sourceOverride) && string.IsNullOrEmpty(this.targetOverride))
+                    if (string.IsNullOrEmpty(this.sourceOverride))
                         fileOps.DeleteDirectories(new[] { this.SourceDirectory });
 
-                    if (string.IsNullOrEmpty(this.targetOverride))
-                        fileOps.MoveDirectory(this.TargetDirectory, this.SourceDirectory);
+                    fileOps.MoveDirectory(this.TargetDirectory, this.SourceDirectory);
                 }
             }
         }
